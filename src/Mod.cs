@@ -424,6 +424,67 @@ public partial class Mod : ModBase
         throw new NullReferenceException("Discord Rich Prescence mod not loaded properly - can't get RnsReloaded reference");
     }
 
+    /// <param name="playerId">ID of the player in the player array</param>
+    /// <returns>Name of the player's character, "Unknown" for an ID with no name</returns>
+    public string GetCharacterNameByPlayerID(double playerId)
+    {
+        int characterId = (int)GetPlayerCharacterID(playerId);
+        if (CharacterNames.ContainsKey(characterId)) { return CharacterNames[characterId]; }
+        else { return "Unknown"; }
+    }
+
+    /// <param name="playerId">ID of the player in the player array</param>
+    /// <returns>Portrait image key of the player's character</returns>
+    public string GetCharacterPortraitKeyByPlayerID(double playerId)
+    {
+        int characterId = (int)GetPlayerCharacterID(playerId);
+        // The portraits follow PORTRAIT_UNKNOWN in the order of CharacterNames.
+        if (CharacterNames.ContainsKey(characterId)) { return CharacterPortraits.ElementAt(characterId + 1); }
+        else { return PORTRAIT_UNKNOWN; }
+    }
+
+    /// <summary>
+    /// Reads a global variable stored as a number or a bool.
+    /// </summary>
+    /// <returns>Whether the global held such a value</returns>
+    public unsafe bool TryGetGlobalValue<T>(string name, out T value)
+    {
+        value = default!;
+        if (rnsReloadedRef.TryGetTarget(out var rnsReloaded))
+        {
+            CInstance* globalInstance = rnsReloaded.GetGlobalInstance();
+            RValue* valuePointer = rnsReloaded.FindValue(globalInstance, name);
+
+            switch (valuePointer->Type)
+            {
+                case RValueType.Real:
+                case RValueType.Int32:
+                case RValueType.Int64:
+                case RValueType.Bool:
+                    value = (T)Convert.ChangeType(rnsReloaded.utils.RValueToDouble(valuePointer), typeof(T));
+                    return true;
+                default:
+                    return false;
+            }
+        }
+        throw new NullReferenceException("Discord Rich Prescence mod not loaded properly - can't get RnsReloaded reference");
+    }
+
+    /// <param name="index">Index of the enemy in the enemy list</param>
+    /// <returns>Title of that enemy</returns>
+    private unsafe string GetCurrentEnemyTitle(int index)
+    {
+        if (rnsReloadedRef.TryGetTarget(out var rnsReloaded))
+        {
+            CInstance* globalInstance = rnsReloaded.GetGlobalInstance();
+            RValue* valuePointer = rnsReloaded.FindValue(globalInstance, "playerName");
+            RValue* enemyListPointer = rnsReloaded.ArrayGetEntry(valuePointer, 1);
+
+            return rnsReloaded.GetString(rnsReloaded.ArrayGetEntry(enemyListPointer, index));
+        }
+        throw new NullReferenceException("Discord Rich Prescence mod not loaded properly - can't get RnsReloaded reference");
+    }
+
     private unsafe string GetCurrentEnemyTitles(bool forceSingle = false)
     {
         // If there's an RNSReloaded reference
@@ -622,6 +683,16 @@ public partial class Mod : ModBase
         // order used in the adventure detours.
         UpdateDiscordPresence(UpdateType.Menu);
         returnValue = mainMenuUpdateHook!.OriginalFunction(self, other, returnValue, argc, argv);
+        return returnValue;
+    }
+
+    /// <summary>
+    /// Detour for the start of an encounter, whose name is the script's first argument.
+    /// </summary>
+    private unsafe RValue* NewFightDetour(CInstance* self, CInstance* other, RValue* returnValue, int argc, RValue** argv)
+    {
+        if (rnsReloadedRef.TryGetTarget(out var rnsReloaded)) { currentEncounter = rnsReloaded.GetString(argv[0]); }
+        returnValue = newFightHook!.OriginalFunction(self, other, returnValue, argc, argv);
         return returnValue;
     }
 
