@@ -26,6 +26,7 @@ public class DiscordServer
         string directory = Directory.CreateTempSubdirectory("discord").FullName;
         // Clients that connect from now on find this listener.
         Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", directory);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(directory, true);
         var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
         listener.Bind(new UnixDomainSocketEndPoint(Path.Combine(directory, "discord-ipc-0")));
         listener.Listen();
