@@ -131,7 +131,8 @@ public class ModTests
         ];
         for (int i = 0; i < cases.Length; i++)
         {
-            // A new HP each time makes every case a change.
+            // A new HP each time makes every case a change, and every presence new to the client, which
+            // skips one equal to the last it knows of.
             session.Game.Set($$"""{"playerHp": [[{{i}}]]}""");
             Assert.Equal($"{cases[i].Details} on ■Normal.", (string?)Play(session, cases[i].Globals)["details"]);
         }
@@ -142,10 +143,10 @@ public class ModTests
     {
         var session = Start();
         (double Difficulty, string Text)[] cases = [(0.9, "⬤Cute"), (1, "■Normal"), (1.9, "■Normal"), (2, "◆Hard"), (3, "☾Lunar"), (7, "☾Lunar")];
-        foreach (var (difficulty, text) in cases)
+        for (int i = 0; i < cases.Length; i++)
         {
-            var presence = Play(session, $$"""{"saveInfo": [0, 0, 0, 0, 0, 0, 0, 0, {{difficulty:0.0}}]}""");
-            Assert.Equal($"Practicing with Training Dummy on {text}.", (string?)presence["details"]);
+            var presence = Play(session, $$"""{"playerHp": [[{{i}}]], "saveInfo": [0, 0, 0, 0, 0, 0, 0, 0, {{cases[i].Difficulty:0.0}}]}""");
+            Assert.Equal($"Practicing with Training Dummy on {cases[i].Text}.", (string?)presence["details"]);
         }
     }
 
@@ -163,8 +164,8 @@ public class ModTests
         session.Game.Set("""{"playerHp": [[4]]}""");
         Run(session, PLAYER_UPDATE, 49);
         var presence = Play(session, """{"playerHp": [[3]]}""", 1);
-        // The client sends an unchanged presence again once Discord's answer, with its timestamp cut to
-        // milliseconds, has replaced the client's own copy.
+        // The client sends an unchanged presence again when Discord's late answer to an earlier one has
+        // replaced its copy of the last.
         while (JsonNode.DeepEquals(presence, first)) { presence = session.Discord.Next()!; }
         Assert.Equal("Fighting vs Training Dummy on ■Normal.", (string?)presence["details"]);
         Assert.Equal("Playing as Heavyblade LV2 with 3HP.", (string?)presence["state"]);
