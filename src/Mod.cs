@@ -108,10 +108,12 @@ public partial class Mod : ModBase
         if (updateType == UpdateType.Menu)
         {
             // Clearing the assets, state and party removes the adventure lines and images that
-            // were left over from a run.
+            // were left over from a run, and clearing the last-sent snapshots rebuilds them on return.
             currentActivity.Assets = null;
             currentActivity.State = null;
             currentActivity.Party = null;
+            lastSentPlayerData = null;
+            lastSentAdventureData = null;
             currentActivity.Details = "Glazing into future with hope...";
             updateCooldown = UPDATE_CD_MENU;
         }
@@ -185,10 +187,9 @@ public partial class Mod : ModBase
                     Health = currentPlayerData.Health,
                 };
 
-                // isGameOver is not copied and is not compared in IsDifferentFrom. A change to
-                // game-over alone therefore does not count as a change.
                 lastSentAdventureData = new AdventureData
                 {
+                    isGameOver = currentAdventureData.isGameOver,
                     Difficulty = currentAdventureData.Difficulty,
                     StageCodename = currentAdventureData.StageCodename,
                     enemyCount = currentAdventureData.enemyCount,
@@ -861,7 +862,8 @@ public partial class Mod : ModBase
                     enemyCount != other.enemyCount ||
                     enemyTitle != other.enemyTitle ||
                     Difficulty != other.Difficulty ||
-                    StageCodename != other.StageCodename
+                    StageCodename != other.StageCodename ||
+                    isGameOver != other.isGameOver
                 );
         }
     }
