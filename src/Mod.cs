@@ -21,7 +21,7 @@ public partial class Mod : ModBase
     /// Script IDs returned by ScriptFindId are offset by this amount; subtracting it gives the
     /// index that GetScriptData expects.
     /// </summary>
-    private const int SCRIPTCONST = 100000;
+    private const int SCRIPT_ID_OFFSET = 100000;
     /// <summary>
     /// Cooldowns are counted in update calls, not in time. After a change is sent, the next 100
     /// calls do nothing.
@@ -570,38 +570,38 @@ public partial class Mod : ModBase
     /// </summary>
     private unsafe void Ready()
     {
-        if ((rnsReloadedRef != null))
+        if (rnsReloadedRef != null)
         {
             if (rnsReloadedRef.TryGetTarget(out var rnsReloaded) && hooksRef != null && hooksRef.TryGetTarget(out var hooks))
             {
-                int fightScriptNumber = rnsReloaded.ScriptFindId("scr_player_update_control");
+                int playerUpdateScriptNumber = rnsReloaded.ScriptFindId("scr_player_update_control");
                 // Each hook follows the same order: look up the script ID, subtract the offset,
                 // then detour its first function pointer.
-                CScript* scriptPointer = rnsReloaded.GetScriptData(fightScriptNumber - SCRIPTCONST);
-                CScriptRef* functionPointer = scriptPointer->Functions;
-                playerUpdateHook = hooks.CreateHook<ScriptDelegate>(PlayerUpdateDetour, (nint)functionPointer->Function);
+                CScript* playerUpdateScriptPointer = rnsReloaded.GetScriptData(playerUpdateScriptNumber - SCRIPT_ID_OFFSET);
+                CScriptRef* playerUpdateFunctionPointer = playerUpdateScriptPointer->Functions;
+                playerUpdateHook = hooks.CreateHook<ScriptDelegate>(PlayerUpdateDetour, (nint)playerUpdateFunctionPointer->Function);
                 playerUpdateHook.Activate();  playerUpdateHook.Enable();
 
                 int newFightScriptNumber = rnsReloaded.ScriptFindId("scrdt_encounter");
-                CScript* newFightScriptPointer = rnsReloaded.GetScriptData(newFightScriptNumber - SCRIPTCONST);
+                CScript* newFightScriptPointer = rnsReloaded.GetScriptData(newFightScriptNumber - SCRIPT_ID_OFFSET);
                 CScriptRef* newFightFunctionPointer = newFightScriptPointer->Functions;
                 newFightHook = hooks.CreateHook<ScriptDelegate>(NewFightDetour, (nint)newFightFunctionPointer->Function);
                 newFightHook.Activate();  newFightHook.Enable();
 
                 int bossPhaseChangeScriptNumber = rnsReloaded.ScriptFindId("scrbp_boss_heal");
-                CScript* boosPhaseScriptPointer = rnsReloaded.GetScriptData(bossPhaseChangeScriptNumber - SCRIPTCONST);
-                CScriptRef* bossPhaseFunctionPointer = boosPhaseScriptPointer->Functions;
+                CScript* bossPhaseScriptPointer = rnsReloaded.GetScriptData(bossPhaseChangeScriptNumber - SCRIPT_ID_OFFSET);
+                CScriptRef* bossPhaseFunctionPointer = bossPhaseScriptPointer->Functions;
                 phaseChangeHook = hooks.CreateHook<ScriptDelegate>(PhaseChangeDetour, (nint)bossPhaseFunctionPointer->Function);
                 phaseChangeHook.Activate();  phaseChangeHook.Enable();
 
                 int mainMenuScriptNumber = rnsReloaded.ScriptFindId("scr_gamecontrol_update_mainmenu");
-                CScript* mainMenuScriptPointer = rnsReloaded.GetScriptData(mainMenuScriptNumber - SCRIPTCONST);
+                CScript* mainMenuScriptPointer = rnsReloaded.GetScriptData(mainMenuScriptNumber - SCRIPT_ID_OFFSET);
                 CScriptRef* mainMenuFunctionPointer = mainMenuScriptPointer->Functions;
                 mainMenuUpdateHook = hooks.CreateHook<ScriptDelegate>(MainMenuUpdateDetour, (nint)mainMenuFunctionPointer->Function);
                 mainMenuUpdateHook.Activate(); mainMenuUpdateHook.Enable();
 
                 int adventureScriptNumber = rnsReloaded.ScriptFindId("scr_gamecontrol_update_adventure");
-                CScript* adventureScriptPointer = rnsReloaded.GetScriptData(adventureScriptNumber - SCRIPTCONST);
+                CScript* adventureScriptPointer = rnsReloaded.GetScriptData(adventureScriptNumber - SCRIPT_ID_OFFSET);
                 CScriptRef* adventureFunctionPointer = adventureScriptPointer->Functions;
                 adventureUpdateHook = hooks.CreateHook<ScriptDelegate>(AdventureUpdateDetour, (nint)adventureFunctionPointer->Function);
                 adventureUpdateHook.Activate(); adventureUpdateHook.Enable();
