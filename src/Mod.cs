@@ -144,16 +144,16 @@ public partial class Mod : ModBase
                 // The small image uses the portrait key and the large image uses the "_small"
                 // stage key, both looked up through the player ID.
                 var smallImgString = GetCharacterNameByPlayerID(currentPlayerData.PlayerID);
-                var LargeImgKey = GetStageCodename(true);
-                var LargeImgString = GetStageTitle();
+                var largeImgKey = GetStageCodename(true);
+                var largeImgString = GetStageTitle();
 
                 currentActivity.Assets =
                     new DiscordRPC.Assets()
                     {
                         SmallImageKey = smallImgKey,
                         SmallImageText = smallImgString,
-                        LargeImageKey = LargeImgKey,
-                        LargeImageText = LargeImgString,
+                        LargeImageKey = largeImgKey,
+                        LargeImageText = largeImgString,
                     };
 
                 // GetPlayerCount returns a double; it is truncated here. Zero or negative counts
@@ -361,10 +361,10 @@ public partial class Mod : ModBase
             CInstance* globalInstance = rnsReloaded.GetGlobalInstance();
             RValue* valuePointer = rnsReloaded.FindValue(globalInstance, "playerNum");
 
-            RValue* playerCountPointer = rnsReloaded.ArrayGetEntry(valuePointer, 1);
-            var valuePlayerNum = rnsReloaded.utils.RValueToDouble(playerCountPointer);
+            RValue* enemyCountPointer = rnsReloaded.ArrayGetEntry(valuePointer, 1);
+            var valueEnemyNum = rnsReloaded.utils.RValueToDouble(enemyCountPointer);
 
-            return (int)valuePlayerNum;
+            return (int)valueEnemyNum;
         }
         throw new NullReferenceException("Discord Rich Prescence mod not loaded properly - can't get RnsReloaded reference");
     }
@@ -402,8 +402,8 @@ public partial class Mod : ModBase
             CInstance* globalInstance = rnsReloaded.GetGlobalInstance();
             RValue* valuePointer = rnsReloaded.FindValue(globalInstance, "saveInfo");
 
-            RValue* saveInfoPointer = rnsReloaded.ArrayGetEntry(valuePointer, 8);
-            var difficultyValue = rnsReloaded.utils.RValueToDouble(saveInfoPointer);
+            RValue* difficultyPointer = rnsReloaded.ArrayGetEntry(valuePointer, 8);
+            var difficultyValue = rnsReloaded.utils.RValueToDouble(difficultyPointer);
             return GetDifficultyText(difficultyValue);
         }
         throw new NullReferenceException("Discord Rich Prescence mod not loaded properly - can't get RnsReloaded reference");
@@ -645,7 +645,7 @@ public partial class Mod : ModBase
                 var playerHP = GetPlayerHP(firstLocalPlayerId);
                 var playerLV = GetPlayerLV(firstLocalPlayerId);
                 var currentDifficulty = GetCurrentDifficulty();
-                var currentStageName = GetStageCodename();
+                var currentStageCodename = GetStageCodename();
                 bool isGameOver = false;
                 // The game-over flag stays false unless the global can be read as a bool.
                 if (TryGetGlobalValue<bool>("gameOver", out var gameOverFlag)) { LogMessage($"Got gameOver value out of TryGetGlobalValue: {gameOverFlag}", true);  isGameOver = gameOverFlag; }
@@ -656,7 +656,7 @@ public partial class Mod : ModBase
                 LogMessage($"Player LV: {playerLV}", true);
                 LogMessage($"Player character: " + pCharacterName, true);
                 LogMessage($"Current difficulty: " + currentDifficulty, true);
-                LogMessage($"Current stage: " + currentStageName, true);
+                LogMessage($"Current stage: " + currentStageCodename, true);
                 LogMessage($"Is Game Over? {isGameOver}", true);
 
                 // Store in local vars for transfer to struct
@@ -667,7 +667,7 @@ public partial class Mod : ModBase
                 currentPlayerData.Health = playerHP;
 
                 currentAdventureData.Difficulty = currentDifficulty;
-                currentAdventureData.StageCodename = currentStageName;
+                currentAdventureData.StageCodename = currentStageCodename;
                 currentAdventureData.isGameOver = isGameOver;
 
                 UpdateDiscordPresence(UpdateType.Adventure);
