@@ -205,7 +205,7 @@ public partial class Mod : ModBase
 
 
     /// <summary>
-    /// Performs the one-time initializaiton for the rich presence (the Detailed value)
+    /// Performs the one-time initialization for the rich presence (the Detailed value)
     /// </summary>
     private void InitializeDiscordActivity()
     {
@@ -391,7 +391,7 @@ public partial class Mod : ModBase
     private double GetFirstLocalPlayerID()
     {
         // Index 0 is always used as the local player.
-        return (double)0;
+        return 0;
     }
 
     /// <returns>difficulty in string text</returns>
@@ -486,16 +486,11 @@ public partial class Mod : ModBase
         throw new NullReferenceException("Discord Rich Prescence mod not loaded properly - can't get RnsReloaded reference");
     }
 
-    private unsafe string GetCurrentEnemyTitles(bool forceSingle = false)
+    private string GetCurrentEnemyTitles(bool forceSingle = false)
     {
         // If there's an RNSReloaded reference
         if (rnsReloadedRef.TryGetTarget(out var rnsReloaded))
         {
-            // Get the enemy list
-            CInstance* globalInstance = rnsReloaded.GetGlobalInstance();
-            RValue* valuePointer = rnsReloaded.FindValue(globalInstance, "playerName");
-            RValue* enemyListPointer = rnsReloaded.ArrayGetEntry(valuePointer, 1);
-
             // A count of zero or less yields null rather than an empty string. Callers test it
             // with IsNullOrEmpty.
             if (currentAdventureData.enemyCount < 1) { return null; }
@@ -760,7 +755,7 @@ public partial class Mod : ModBase
 
     private static readonly HashSet<string> CharacterPortraits = new HashSet<string>()
     {
-        "portrait_unknown",
+        PORTRAIT_UNKNOWN,
         "portrait_wizard",
         "portrait_assassin",
         "portrait_hblade",
